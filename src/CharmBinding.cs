@@ -75,7 +75,7 @@ namespace AllaRio.CompanionTraining
         /// <summary>
         /// This uses the same rules as TryBegin, except that any known species is accepted.
         /// </summary>
-        internal static bool CanBecomeCompanion(Character c) { return c != null && !c.IsDead() && c.IsTamed() && c.GetLevel() == 3 && !IsAlpha(c) && CompanionTrainingPlugin.GetSpecies(c) != CompanionTrainingPlugin.Species.Unknown; }
+        internal static bool CanBecomeCompanion(Character c) { return c != null && !c.IsDead() && c.IsTamed() && c.GetLevel() == 3 && !IsAlpha(c) && CompanionTrainingPlugin.GetSpecies(c) != CompanionTrainingPlugin.Species.None; }
 
         internal static void BeginDamage(Character victim, HitData hit)
         {

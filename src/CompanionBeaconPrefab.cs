@@ -166,7 +166,7 @@ namespace AllaRio.CompanionTraining
             var rt = (RectTransform)window.transform;
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
             var backups = System.Enum.GetValues(typeof(CompanionTrainingPlugin.Species)).Cast<CompanionTrainingPlugin.Species>()
-                .Where(s => s != CompanionTrainingPlugin.Species.Unknown && CompanionRecovery.HasBackup(s)).ToList();
+                .Where(s => s != CompanionTrainingPlugin.Species.None && CompanionRecovery.HasBackup(s)).ToList();
             // Up to 5 buttons per row, 88 px per column. With 7 companions: 5 columns, 2 rows,
             // size (470, 305). With none, the window is still 1 column by 1 row, 290 by 205.
             var columns = Mathf.Clamp(backups.Count, 1, 5);
