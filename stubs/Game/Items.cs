@@ -67,7 +67,8 @@ public sealed class Inventory
 
 public sealed class Container : MonoBehaviour
 {
-    private readonly Inventory m_inventory = new Inventory("Chest", 5, 2);
+    private Inventory m_inventory;
+    private void Awake() { m_inventory = new Inventory("Chest", 5, 2); }
     public Inventory GetInventory() => m_inventory;
 }
 
