@@ -65,7 +65,7 @@ public abstract class WorldTest : IDisposable
     protected IEnumerable<string> NewLog => Loader.Log.Skip(logStart);
     protected static string Centre => MessageHud.instance.m_messageText.text;
     protected static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-    protected static void Frames(float seconds) => Engine.Run(seconds, 0.05f);
+    protected static void Frames(float seconds, float step = 0.05f) => Engine.Run(seconds, step);
 
     protected static Character Creature(string prefab, Vector3 position, bool tamed = true, int level = 3)
     {

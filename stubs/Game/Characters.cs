@@ -347,12 +347,12 @@ public class MonsterAI : BaseAI
     public override Character GetTargetCreature() => m_targetCreature;
     private void SetTarget(Character attacker) { m_targetCreature = attacker; m_targetStatic = null; }
 
-    /// <summary>Drops a dead target; without one, a monster that attacks player objects picks the
-    /// nearest static target it can see.</summary>
+    /// <summary>Drops a dead or out-of-range target; without one, a monster that attacks player
+    /// objects picks the nearest static target it can see.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
-        if (!m_targetCreature || m_targetCreature.IsDead()) m_targetCreature = null;
+        if (!m_targetCreature || m_targetCreature.IsDead() || Vector3.Distance(m_targetCreature.transform.position, transform.position) > m_viewRange) m_targetCreature = null;
         if (!m_targetCreature && m_targetStatic == null && m_attackPlayerObjects)
             m_targetStatic = Object.FindObjectsOfType<StaticTarget>().Where(CanSeeTarget).OrderBy(t => Vector3.Distance(t.transform.position, transform.position)).FirstOrDefault();
         canSeeTarget = m_targetCreature && CanSeeTarget(m_targetCreature);
@@ -372,6 +372,7 @@ public class MonsterAI : BaseAI
     {
         if (!m_nview.IsOwner() || m_character.IsDead()) return;
         UpdateTarget(m_character as Humanoid, Time.deltaTime, out _, out _);
+        if (!m_targetCreature) SetAlerted(false);
         if (m_follow)
         {
             float distance = Vector3.Distance(m_follow.transform.position, transform.position);
