@@ -55,7 +55,7 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
-        public string text = "";
+        public string text { get; set; } = "";
     }
 
     public class Selectable : MonoBehaviour
@@ -74,7 +74,7 @@ namespace TMPro
 {
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
-        public string text = "";
+        public string text { get; set; } = "";
     }
 
     public class TextMeshProUGUI : TMP_Text { }
