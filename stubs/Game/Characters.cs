@@ -69,8 +69,9 @@ public class Character : MonoBehaviour
         m_baseAI = GetComponent<BaseAI>();
         s_characters.Add(this);
     }
+    /// <summary>A character starts out looking where it faces.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    private void Start() { m_lookDir = transform.forward; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDestroy() { s_characters.Remove(this); }
 
@@ -238,7 +239,6 @@ public sealed class Player : Humanoid
     public bool IsAttached() => m_attached;
     public Transform GetAttachPoint() => m_attachPoint;
     public void AttachStart(Transform attachPoint) { m_attached = true; m_attachPoint = attachPoint; transform.position = attachPoint.position; }
-    public void AttachStop() { m_attached = false; m_attachPoint = null; }
     public bool InDodge() => Time.time < m_dodgeUntil;
 
     /// <summary>One frame of the player's controls: riding input goes to the saddle; attack,
@@ -307,6 +307,7 @@ public class BaseAI : MonoBehaviour
     public bool IsAggravated() => m_aggravated;
     public void SetAggravated(bool aggro) => m_aggravated = aggro;
     public virtual Character GetTargetCreature() => null;
+    /// <summary>Creatures here have no random wandering to reset.</summary>
     public void ResetRandomMovement() { }
     public void SetPatrolPoint() { ZDO zdo = m_nview.GetZDO(); zdo.Set(ZDOVars.s_patrol, true); zdo.Set(ZDOVars.s_patrolPoint, transform.position); }
     public void ResetPatrolPoint() => m_nview.GetZDO().Set(ZDOVars.s_patrol, false);

@@ -57,11 +57,6 @@ public sealed class Inventory
         if (--item.m_stack <= 0) m_inventory.Remove(item);
         return true;
     }
-    public void RemoveItem(string name, int amount)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
-            for (; amount > 0 && item.m_stack > 0; amount--) RemoveOneItem(item);
-    }
     public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
 }
 

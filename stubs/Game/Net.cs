@@ -105,7 +105,6 @@ public sealed class ZDO
     public Quaternion GetRotation() => rotation;
     public void SetRotation(Quaternion rot) => rotation = rot;
     public int GetPrefab() => prefab;
-    public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
 }
@@ -221,7 +220,6 @@ public sealed class ZNetPeer
 {
     public long m_uid;
     public long m_playerID;
-    public string m_playerName;
 }
 
 public sealed class ZNet : MonoBehaviour

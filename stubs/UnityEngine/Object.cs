@@ -37,7 +37,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
@@ -77,6 +76,7 @@ namespace UnityEngine
                 clone.name = source.name + "(Clone)";
                 foreach (var pair in map) if (pair.Value is Component component) FixReferences(component, map);
                 if (parent != null) { clone.transform.m_parent = parent; parent.m_children.Add(clone.transform); }
+                if (worldPositionStays) clone.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
                 place?.Invoke(clone);
                 clone.AwakeHierarchy();
                 return original is GameObject ? (T)(Object)clone : (T)map[original];
@@ -149,7 +149,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public static IEnumerable<GameObject> Roots => s_live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList();
 
@@ -297,8 +296,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 

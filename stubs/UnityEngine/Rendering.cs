@@ -52,11 +52,9 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-        public bool isEmpty => m_values.Count == 0;
         public void Clear() => m_values.Clear();
         public void SetColor(int nameID, Color value) => m_values[nameID] = value;
         public void SetTexture(int nameID, Texture value) => m_values[nameID] = value;
-        public Color GetColor(int nameID) => m_values.TryGetValue(nameID, out object c) && c is Color color ? color : default;
         public Texture GetTexture(int nameID) => m_values.TryGetValue(nameID, out object t) ? t as Texture : null;
         internal void CopyFrom(MaterialPropertyBlock other) { m_values.Clear(); foreach (var pair in other.m_values) m_values[pair.Key] = pair.Value; }
     }
@@ -68,7 +66,6 @@ namespace UnityEngine
         private Material[] m_instances;
         private Dictionary<int, MaterialPropertyBlock> m_blocks = new Dictionary<int, MaterialPropertyBlock>();
         public Material[] sharedMaterials { get => (Material[])m_shared.Clone(); set { m_shared = (Material[])value.Clone(); m_instances = null; } }
-        public Material sharedMaterial { get => m_shared.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         /// <summary>The first read makes this renderer's own copies of its shared materials.</summary>
         public Material[] materials
         {
@@ -111,8 +108,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void SetPixels(Color[] colors) { if (colors.Length != m_pixels.Length) throw new ArgumentException("pixel count"); m_pixels = (Color[])colors.Clone(); }
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         /// <summary>Copies pixels from the active render texture into this texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY)

@@ -15,7 +15,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> m_listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
         public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke() { foreach (UnityAction listener in m_listeners.ToArray()) listener(); }
         internal override UnityEventBase Copy()
