@@ -120,12 +120,18 @@ public sealed class CombatTests : WorldTest
         try
         {
             Character lox = Companion("Bjorn", "Lox");
+            GameHost.Build("piece_companion_beacon", new Vector3(0f, 0f, 5f), player.GetPlayerID());
             MonsterAI ai = lox.GetComponent<MonsterAI>();
             Frames(0.2f);
             Assert.Equal(35f, ai.m_viewRange);
             player.Interact(lox.gameObject, false, false);
             Frames(0.2f);
             Assert.Equal(25f, ai.m_alertRange);
+            player.Interact(lox.gameObject, false, false);
+            Frames(0.2f);
+            Assert.Equal(35f + 30f, ai.m_viewRange);
+            Assert.Equal(30f, ai.m_randomMoveRange);
+            Assert.Equal(new Vector3(0f, 0f, 5f), Zdo(lox).GetVec3(ZDOVars.s_patrolPoint, Vector3.zero));
             player.Interact(lox.GetComponent<Tameable>().m_saddle.gameObject, false, false);
             Frames(0.2f);
             Assert.Equal(20f, ai.m_hearRange);
