@@ -75,25 +75,23 @@ namespace BepInEx.Bootstrap
         {
             if (!Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any()) Logging.Logger.Listeners.Add(new ConsoleLogListener());
             if (!ManagerObject) { ManagerObject = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
-            var found = assemblies.SelectMany(a => a.GetTypes())
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(t => new PluginInfo { Metadata = t.GetCustomAttribute<BepInPlugin>(), Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(), Location = t.Assembly.Location })
-                .ToList();
-            var types = assemblies.SelectMany(a => a.GetTypes()).Where(t => t.GetCustomAttribute<BepInPlugin>() != null).ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
-            Log.LogInfo($"{found.Count} plugins to load");
+            List<Type> plugins = assemblies.SelectMany(a => a.GetTypes())
+                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            Log.LogInfo($"{plugins.Count} plugins to load");
             var visiting = new HashSet<string>();
-            foreach (PluginInfo plugin in found) Load(plugin, found, types, visiting);
+            foreach (Type type in plugins) Load(type, plugins, visiting);
             Log.LogInfo("Chainloader startup complete");
         }
 
-        private static void Load(PluginInfo plugin, List<PluginInfo> found, Dictionary<string, Type> types, HashSet<string> visiting)
+        private static void Load(Type type, List<Type> plugins, HashSet<string> visiting)
         {
+            var plugin = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>(), Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(), Location = type.Assembly.Location };
             string guid = plugin.Metadata.GUID;
             if (PluginInfos.ContainsKey(guid) || !visiting.Add(guid)) return;
             foreach (BepInDependency dependency in plugin.Dependencies)
             {
-                PluginInfo needed = found.FirstOrDefault(p => p.Metadata.GUID == dependency.DependencyGUID);
-                if (needed != null) Load(needed, found, types, visiting);
+                Type needed = plugins.FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>().GUID == dependency.DependencyGUID);
+                if (needed != null) Load(needed, plugins, visiting);
                 bool hard = (dependency.Flags & BepInDependency.DependencyFlags.HardDependency) != 0;
                 if (hard && (!PluginInfos.TryGetValue(dependency.DependencyGUID, out PluginInfo loaded) || loaded.Metadata.Version < dependency.MinimumVersion))
                 {
@@ -103,7 +101,7 @@ namespace BepInEx.Bootstrap
             }
             Log.LogInfo($"Loading [{plugin.Metadata.Name} {plugin.Metadata.Version}]");
             PluginInfos[guid] = plugin;
-            try { plugin.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(types[guid]); }
+            try { plugin.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type); }
             catch (Exception e) { PluginInfos.Remove(guid); Log.LogError($"Error loading [{plugin.Metadata.Name}]: {e}"); }
         }
     }
