@@ -38,11 +38,15 @@ public sealed class CombatTests : WorldTest
         wolf.Damage(Hit(player, 50f));
         Assert.Equal(1f, Skill(wolf, "Robust"));
 
+        Frames(2f);
         Zdo(wolf).Set("AllaRio.Companion.AttackSkill", 99.5f);
+        Character prey = Creature("Skeleton", new Vector3(-2f, 0f, 0f), tamed: false);
+        prey.SetHealth(1f);
+        wolf.StartAttack(prey, false);
+        Assert.Equal(100f, Skill(wolf, "Attack"));
         Frames(1f);
         wolf.StartAttack(lox, false);
-        Assert.Equal(100f, Skill(wolf, "Attack"));
-        Assert.Equal(800f - 200f * 1.995f, lox.GetHealth(), 1);
+        Assert.Equal(800f - 200f * 2f, lox.GetHealth(), 1);
     }
 
     private static float Bitten(Character companion)
@@ -160,6 +164,8 @@ public sealed class CombatTests : WorldTest
         Character other = Creature("Skeleton", new Vector3(0f, 0f, -20f), tamed: false);
         player.Damage(Hit(other, 5f));
         Assert.Same(other, ai.GetTargetCreature());
+        Frames(4f);
+        Assert.True(other.GetHealth() < 40f);
     }
 
     [Fact]
@@ -170,6 +176,7 @@ public sealed class CombatTests : WorldTest
         Assert.Contains(player.m_customData, pair => pair.Key.EndsWith("Backup.Wolf.Valid") && pair.Value == "1");
         wolf.SetHealth(5f);
         wolf.Damage(Hit(Creature("Skeleton", new Vector3(-2f, 0f, 0f), tamed: false), 50f));
+        Engine.RunFrame();
         Assert.False(wolf);
         Assert.True(zdo.GetBool("AllaRio.Companion.Dead"));
         Assert.Contains(player.m_customData, pair => pair.Key.EndsWith("Backup.Wolf.Valid") && pair.Value == "0");

@@ -101,6 +101,7 @@ public sealed class RecallTests : WorldTest
         WindowButton("Fenrir").onClick.Invoke();
         Assert.Equal("Companion rappelé à sa balise personnelle.", Centre);
         Assert.InRange(Vector3.Distance(wolf.transform.position, beacon.transform.position), 2f, 20f);
+        Engine.RunFrame();
         Assert.Empty(Windows);
 
         player.transform.position = new Vector3(0f, 0f, -38f);
@@ -124,6 +125,7 @@ public sealed class RecallTests : WorldTest
         player.Interact(beacon, false, false);
         Transform first = Windows.Single();
         Assert.False(player.Interact(bench, false, false));
+        Engine.RunFrame();
         Assert.False(first);
         Assert.Single(Windows);
         Assert.NotNull(WindowButton("Fenrir"));

@@ -82,6 +82,7 @@ public sealed class RidingTests : WorldTest
         Ride(Vector3.zero, 0.05f, jump: true);
         Assert.Equal(saddle.m_maxStamina - CompanionTrainingPlugin.MountJumpStamina.Value, Stamina(saddle));
         Ride(Vector3.zero, 2f);
+        Assert.Equal(0f, lox.transform.position.y);
         Zdo(lox).Set(ZDOVars.s_stamina, CompanionTrainingPlugin.MountJumpStamina.Value);
         Ride(Vector3.zero, 0.05f, jump: true);
         Assert.True(lox.IsOnGround());

@@ -62,6 +62,7 @@ public class Character : MonoBehaviour
     protected bool m_run, m_walk;
     protected bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
     private float m_verticalVelocity, m_jumpStartY;
+    private bool m_airborne;
 
     protected virtual void Awake()
     {
@@ -121,11 +122,12 @@ public class Character : MonoBehaviour
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
     public void SetRun(bool run) => m_run = run;
     public void SetWalk(bool walk) => m_walk = walk;
-    public bool IsOnGround() => m_verticalVelocity == 0f;
+    /// <summary>Airborne from a jump until back down at the height it started from.</summary>
+    public bool IsOnGround() => !m_airborne;
     public void Jump(bool force = false)
     {
         if (!IsOnGround() && !force) return;
-        m_jumpStartY = transform.position.y; m_verticalVelocity = m_jumpForce;
+        m_jumpStartY = transform.position.y; m_verticalVelocity = m_jumpForce; m_airborne = true;
     }
     public virtual bool InAttack() => false;
     public bool IsStaggering() => false;
@@ -156,10 +158,10 @@ public class Character : MonoBehaviour
         float speed = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
         transform.position += move * speed * dt;
         m_moveDir = Vector3.zero;
-        if (m_verticalVelocity != 0f)
+        if (m_airborne)
         {
             Vector3 p = transform.position; p.y += m_verticalVelocity * dt; m_verticalVelocity -= 20f * dt;
-            if (p.y <= m_jumpStartY) { p.y = m_jumpStartY; m_verticalVelocity = 0f; }
+            if (p.y <= m_jumpStartY) { p.y = m_jumpStartY; m_verticalVelocity = 0f; m_airborne = false; }
             transform.position = p;
         }
     }
@@ -374,7 +376,14 @@ public class MonsterAI : BaseAI
         if (!m_nview.IsOwner() || m_character.IsDead()) return;
         UpdateTarget(m_character as Humanoid, Time.deltaTime, out _, out _);
         if (!m_targetCreature) SetAlerted(false);
-        if (m_follow)
+        ItemDrop.ItemData weapon = m_character is Humanoid humanoid ? humanoid.GetCurrentWeapon() : null;
+        if (m_targetCreature && weapon != null)
+        {
+            // Goes for the target up to the weapon's reach and attacks it at the weapon's interval.
+            if (MoveTo(Time.deltaTime, m_targetCreature.transform.position, weapon.m_shared.m_aiAttackRange + m_targetCreature.GetRadius(), true) &&
+                m_character.GetTimeSinceLastAttack() >= weapon.m_shared.m_aiAttackInterval) DoAttack(m_targetCreature, false);
+        }
+        else if (m_follow)
         {
             float distance = Vector3.Distance(m_follow.transform.position, transform.position);
             MoveTo(Time.deltaTime, m_follow.transform.position, 3f, distance > 10f);

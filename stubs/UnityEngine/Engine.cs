@@ -18,7 +18,7 @@ namespace UnityEngine
     /// <summary>The engine's player loop: one call runs one frame.</summary>
     public static class Engine
     {
-        // host's part: advance time and run Start, Update and OnGUI on every live, enabled behaviour.
+        // host's part: advance time, run Start, Update and OnGUI on every live, enabled behaviour, then destroy what Destroy marked.
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
@@ -35,6 +35,7 @@ namespace UnityEngine
                 if (behaviour && behaviour.isActiveAndEnabled) Object.SendMessageTo(behaviour, "OnGUI");
             Input.EndFrame();
             GUI.EndFrame();
+            Object.DestroyPending();
         }
 
         // host's part: run frames for the given span of game time.

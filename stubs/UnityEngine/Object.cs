@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: objects, game objects, components, transforms and their
-// lifecycle (Awake on activation, Start/Update/OnGUI from the frame loop, OnDestroy on Destroy).
+// lifecycle (Awake on activation, Start/Update/OnGUI from the frame loop, OnDestroy on Destroy at the frame's end).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +36,15 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static void Destroy(Object obj) => DestroyImmediate(obj);
+        private static readonly List<Object> s_pendingDestroy = new List<Object>();
+        /// <summary>The object stays alive until the end of the current frame.</summary>
+        public static void Destroy(Object obj) { if (Alive(obj) && !s_pendingDestroy.Contains(obj)) s_pendingDestroy.Add(obj); }
+        internal static void DestroyPending()
+        {
+            Object[] pending = s_pendingDestroy.ToArray();
+            s_pendingDestroy.Clear();
+            foreach (Object obj in pending) DestroyImmediate(obj);
+        }
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
