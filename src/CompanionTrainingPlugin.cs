@@ -22,6 +22,7 @@ namespace AllaRio.CompanionTraining
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("allario.valheimcore", "1.0.8")]
     [BepInDependency("OdinPlus.OdinMountedCombat", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("uk.ainzworth.valheim.tameridingoverhaul", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class CompanionTrainingPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "AllaRio.CompanionTraining";
@@ -69,12 +70,13 @@ namespace AllaRio.CompanionTraining
         }
         private void Update()
         {
-            // Input, discovery and network registration run every frame; only the per-creature
-            // pass below is throttled.
+            // Input, discovery, network registration and recovery travel run every frame; only
+            // the per-creature pass below is throttled.
             CompanionNetwork.EnsureRegistered();
             CompanionDiscovery.Update();
             CompanionCommandWheel.UpdateInput();
             CompanionMountedFeedPatch.UpdateInput();
+            CompanionRecovery.Update();
             // Unscaled time keeps the 0.1 s cadence independent of time scale, so the pass runs
             // about ten times a second even when game time is slowed or paused.
             if (Time.unscaledTime < nextTick) return;
@@ -91,7 +93,7 @@ namespace AllaRio.CompanionTraining
                     if (CharmBinding.IsAlpha(characters[i])) CompanionDefense.ApplyRange(characters[i]);
                     if (CharmBinding.IsAlpha(characters[i])) CompanionMountedCombat.Update(characters[i]);
                 }
-            CompanionRecovery.Update(); CompanionBoat.Update(); TeleportMessageFix.Update();
+            CompanionBoat.Update(); TeleportMessageFix.Update();
             CharmBinding.UpdatePersonalCompanionPin();
         }
         private void PatchModulesIndividually()

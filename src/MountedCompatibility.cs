@@ -28,8 +28,8 @@ namespace AllaRio.CompanionTraining
                     // companion is involved, which cancels that add-on's own patch body.
                     PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.PlayerSetControlsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
                     PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.PlayerUpdateMountedActionsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Prefix", nameof(AllowTameRidingSaddlePatch));
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Postfix", nameof(AllowTameRidingSaddlePatch));
+                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
+                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
                     MethodInfo attack = AccessTools.Method(rb.GetType("Ainzworth.TameRidingOverhaul.Runtime.MountCombat"), "TryAttack");
                     if (attack != null) harmony.Patch(attack, prefix: new HarmonyMethod(typeof(MountedCompatibility), nameof(AllowCreatureAttack)));
                     CompanionTrainingPlugin.Log.LogInfo("[MOUNT] TameRiding detected but bypassed for companions; Companion riding has priority.");

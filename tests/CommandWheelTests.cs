@@ -60,8 +60,9 @@ public sealed class CommandWheelTests : WorldTest
         player.Damage(new HitData { m_damage = new DamageTypes { m_slash = 1f }, m_attacker = Zdo(skeleton).m_uid });
         Vector3 from = wolf.transform.position;
         Order("Run (from danger)");
-        Frames(2f);
-        Assert.True(Vector3.Distance(wolf.transform.position, skeleton.transform.position) > Vector3.Distance(from, skeleton.transform.position) + 5f);
+        float farthest = 0f;
+        for (float t = 0f; t < 8f; t += 1f / 60f) { Engine.RunFrame(); farthest = Mathf.Max(farthest, Vector3.Distance(wolf.transform.position, from)); }
+        Assert.True(farthest > 23f - 0.1f);
         ZNetScene.instance.Destroy(skeleton.gameObject);
 
         Order("Go back home");

@@ -28,10 +28,13 @@ public sealed class RidingTests : WorldTest
     public void ACompanionMountHasDigitalThrottleSteeringAndReverse()
     {
         Character lox = Companion("Bjorn", "Lox");
-        Mount(lox);
+        Sadle saddle = Mount(lox);
+        Input.HoldKey(KeyCode.LeftShift, true);
         Ride(new Vector3(0f, 0f, 0.5f), 1f);
+        Input.HoldKey(KeyCode.LeftShift, false);
         float forward = lox.transform.position.z;
         Assert.True(forward > 2f);
+        Assert.Equal(saddle.m_maxStamina, Stamina(saddle));
         Ride(Vector3.zero, 0.2f);
         Vector3 stopped = lox.transform.position;
         Ride(Vector3.zero, 1f);

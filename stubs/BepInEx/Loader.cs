@@ -69,14 +69,15 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
         public static GameObject ManagerObject { get; private set; }
 
-        // host's part: load every [BepInPlugin] class of these assemblies, dependencies first,
-        // otherwise in the order given; a plug-in missing a hard dependency is skipped.
+        // host's part: load every [BepInPlugin] class of these assemblies in GUID order, ignoring
+        // case, each after its dependencies; a plug-in missing a hard dependency is skipped.
         public static void LoadPlugins(params Assembly[] assemblies)
         {
             if (!Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any()) Logging.Logger.Listeners.Add(new ConsoleLogListener());
             if (!ManagerObject) { ManagerObject = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
             List<Type> plugins = assemblies.SelectMany(a => a.GetTypes())
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
+                .OrderBy(t => t.GetCustomAttribute<BepInPlugin>().GUID, StringComparer.OrdinalIgnoreCase).ToList();
             Log.LogInfo($"{plugins.Count} plugins to load");
             var visiting = new HashSet<string>();
             foreach (Type type in plugins) Load(type, plugins, visiting);
