@@ -44,7 +44,6 @@ namespace AllaRio.CompanionTraining
             if (m != null) harmony.Patch(m, prefix: new HarmonyMethod(typeof(MountedCompatibility), guard));
         }
         private static bool AllowTameRidingPlayerPatch() => !TryGetLocalCompanionMount(out _, out _);
-        private static bool AllowTameRidingSaddlePatch(Sadle __instance) => !IsCompanionSaddle(__instance);
         private static bool AllowCreatureAttack(Humanoid mount) => mount == null || !CharmBinding.IsAlpha(mount);
         /// <summary>
         /// True only when the local player is riding an alpha companion. The saddle is read
@@ -59,7 +58,6 @@ namespace AllaRio.CompanionTraining
             mount = saddle == null ? null : saddle.GetCharacter();
             return mount != null && CharmBinding.IsAlpha(mount);
         }
-        private static bool IsCompanionSaddle(Sadle saddle) { Character mount = saddle == null ? null : saddle.GetCharacter(); return mount != null && CharmBinding.IsAlpha(mount); }
     }
 
     [HarmonyPatch(typeof(Sadle), nameof(Sadle.ApplyControlls))]
