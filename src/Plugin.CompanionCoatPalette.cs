@@ -97,9 +97,9 @@ namespace AllaRio.CompanionTraining
                     // building a recoloured copy.
                     if (source != null && hex != "FFFFFF")
                     {
-                        // The key includes the creature, the material and the colour, so changing
-                        // colour builds a new texture while repeated calls reuse the cached one.
-                        string key = character.GetInstanceID() + ":" + materials[i].GetInstanceID() + ":" + hex;
+                        // The key is the source texture and the colour, so changing colour builds
+                        // a new texture while creatures sharing a coat reuse the cached one.
+                        string key = source.GetInstanceID() + ":" + hex;
                         // A failed recolour is not cached, so it is retried on the next apply.
                         if (!InstanceTextures.TryGetValue(key, out Texture2D texture)) { texture = Recolor(source, tint, key); if (texture != null) InstanceTextures[key] = texture; }
                         if (texture != null) block.SetTexture(MainTexId, texture);

@@ -39,11 +39,13 @@ public sealed class CoatAndSizeTests : WorldTest
 
         Character dark = Companion("Skoll", colour: "Nuit", position: new Vector3(-2f, 0f, 0f));
         ZDO zdo = Zdo(dark);
+        Texture coat = Shown(dark, 0);
         Object.Destroy(dark.gameObject);
         Character loaded = ZNetScene.instance.CreateObject(zdo).GetComponent<Character>();
         Engine.RunFrame();
         Assert.NotNull(Shown(loaded, 0));
         Assert.NotSame(loaded.GetComponentInChildren<Renderer>().sharedMaterials[0].mainTexture, Shown(loaded, 0));
+        Assert.Same(coat, Shown(loaded, 0));
         Assert.Equal(1.1f, loaded.transform.localScale.x, 3);
     }
 
