@@ -371,9 +371,9 @@ namespace AllaRio.CompanionTraining
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
             var zdo = view.GetZDO();
             if (zdo == null) return;
-            // Any wounded or healing flag found here is cleared at once and full speed restored,
-            // so the wounded state lasts no longer than the next update.
-            if (zdo.GetBool(WoundedKey, false) || zdo.GetBool(HealKey, false)) { zdo.Set(WoundedKey, false); zdo.Set(HealKey, false); SetHalfSpeed(c, false); }
+            // Any wounded or healing flag found here ends the wounded state at once (flags, speed,
+            // alert and flee threshold restored), so it lasts no longer than the next update.
+            if (zdo.GetBool(WoundedKey, false) || zdo.GetBool(HealKey, false)) FinishWounded(c);
             if (c.GetHealth() < max - 0.01f)
             {
                 float now = Time.time;

@@ -168,20 +168,19 @@ internal static class CharmRegistry
                        FindItemPrefab(db, "Coins") ?? FindItemPrefab(db, "CryptKey") ??
                        db.m_items.FirstOrDefault(x => x != null && x.GetComponent<ItemDrop>() != null);
         if (template == null) return null;
-        var prefab = UnityEngine.Object.Instantiate(template);
+        // The clone hangs under an inactive root, so it stays an inert prefab rather than a live
+        // world object while keeping the network components that spawned charms need; the root
+        // must survive scene changes because ObjectDB and ZNetScene keep referencing the clone.
+        var root = new GameObject(def.Prefab + "_PrefabRoot");
+        UnityEngine.Object.DontDestroyOnLoad(root);
+        root.SetActive(false);
+        var prefab = UnityEngine.Object.Instantiate(template, root.transform, false);
         prefab.name = def.Prefab;
-        // The clone must survive scene changes because ObjectDB and ZNetScene keep referencing it.
-        UnityEngine.Object.DontDestroyOnLoad(prefab);
-        foreach (var sync in prefab.GetComponentsInChildren<ZSyncTransform>(true))
-            UnityEngine.Object.DestroyImmediate(sync);
+        // Building components are stripped.
         foreach (var wear in prefab.GetComponentsInChildren<WearNTear>(true))
             UnityEngine.Object.DestroyImmediate(wear);
-        // Networking and building components are stripped so the template stays an inert prefab
-        // rather than a live world object.
-        foreach (var nview in prefab.GetComponentsInChildren<ZNetView>(true))
-            UnityEngine.Object.DestroyImmediate(nview);
         var drop = prefab.GetComponent<ItemDrop>();
-        if (drop == null) { UnityEngine.Object.Destroy(prefab); return null; }
+        if (drop == null) { UnityEngine.Object.Destroy(root); return null; }
 
         var memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         // SharedData is shared by reference with the template item, so it is shallow-cloned first;

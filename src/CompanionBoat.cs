@@ -60,10 +60,11 @@ namespace AllaRio.CompanionTraining
             // ToList copies the keys because Detach removes entries while the loop runs.
             foreach (Character passenger in Decked.Keys.ToList())
             {
-                // A destroyed Unity object compares equal to null, and its entry is dropped
-                // without restoring anything.
+                // A destroyed Unity object compares equal to null; its passenger card is destroyed
+                // and its entry dropped without restoring anything else.
                 if (passenger == null)
                 {
+                    if (Decked[passenger].PassengerCard != null) Object.Destroy(Decked[passenger].PassengerCard);
                     Decked.Remove(passenger);
                     continue;
                 }

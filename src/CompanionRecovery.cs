@@ -596,8 +596,8 @@ namespace AllaRio.CompanionTraining
                         break;
                     }
                 // A pet within 3 m is always settled at once; farther away it keeps walking only
-                // while visible and at least two seconds have passed.
-                if (distance > 3f && (Time.time - travel.Started < 2f || rendered))
+                // while visible and for less than two seconds.
+                if (distance > 3f && Time.time - travel.Started < 2f && rendered)
                     continue;
                 if (TryFindFreeGround(travel.Position, 20f, out Vector3 safe))
                 {
@@ -889,12 +889,12 @@ namespace AllaRio.CompanionTraining
                 var view = candidate.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid())
                     continue;
-                // Ownership is taken before the ZDO is read and changed.
-                view.ClaimOwnership();
                 ZDO zdo = view.GetZDO();
                 // Only pets of this owner are retired, whatever their species.
                 if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != owner)
                     continue;
+                // Ownership is taken before the ZDO is changed.
+                view.ClaimOwnership();
                 zdo.Set("AllaRio.Companion.Alpha", false);
                 zdo.Set("AllaRio.Companion.Retired", true);
                 zdo.Set("AllaRio.Companion.Owner", 0L);

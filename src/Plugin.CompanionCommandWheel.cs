@@ -11,6 +11,7 @@ namespace AllaRio.CompanionTraining
     {
         private static readonly MethodInfo SetName = AccessTools.PropertySetter(typeof(RadialMenuElement), "Name");
         private static RadialBase radial;
+        private static CompanionRadialConfig config;
 
         internal static void UpdateInput()
         {
@@ -29,7 +30,8 @@ namespace AllaRio.CompanionTraining
             if (!radial) { CompanionTrainingPlugin.Log.LogWarning("[COMPANION-WHEEL] Native RadialBase was not found, including inactive objects."); return; }
             if (!EnsureRadialData()) { CompanionTrainingPlugin.Log.LogWarning("[COMPANION-WHEEL] Native RadialData asset was not found."); return; }
             radial.CanOpen = true;
-            IRadialConfig config = ScriptableObject.CreateInstance<CompanionRadialConfig>();
+            // The companion config is made once and reused on every open.
+            config = config ? config : ScriptableObject.CreateInstance<CompanionRadialConfig>();
             // Opens the stock config first so the radial is initialised before the companion
             // config replaces it.
             radial.Open(RadialData.SO.OpenConfig, null);
