@@ -302,11 +302,10 @@ namespace AllaRio.CompanionTraining
             // ZDO, so cooldowns carry across sessions, unlike Time.time.
             long now = DateTime.UtcNow.Ticks;
             long cooldown = zdo.GetLong(FeedCooldownKey, 0L);
-            long ten = 10000000L;
             if (now < cooldown)
             {
                 // Remaining seconds are rounded up; 0.2 s left shows as 1 s.
-                int remaining = Mathf.CeilToInt((cooldown - now) / (float)ten);
+                int remaining = Mathf.CeilToInt((cooldown - now) / (float)TimeSpan.TicksPerSecond);
                 player.Message(MessageHud.MessageType.Center, "Ce compagnon pourra être nourri dans " + remaining + " s.");
                 return;
             }
@@ -355,8 +354,8 @@ namespace AllaRio.CompanionTraining
             inventory.RemoveOneItem(food);
             // Feeding starts 5 s of healing and a 60 s cooldown. Clearing NextRegen lets the first
             // tick land at once.
-            zdo.Set(FeedUntilKey, now + 5L * ten);
-            zdo.Set(FeedCooldownKey, now + 60L * ten);
+            zdo.Set(FeedUntilKey, now + 5L * TimeSpan.TicksPerSecond);
+            zdo.Set(FeedCooldownKey, now + 60L * TimeSpan.TicksPerSecond);
             NextRegen.Remove(c);
             CompanionTrainingPlugin.Log.LogInfo("[COMPANION] FED: hp=" + c.GetHealth().ToString("0.##") + "/" + CompanionMaxHealth(c).ToString("0.##") + "; +10% max HP/s for 5 seconds.");
         }
@@ -402,8 +401,8 @@ namespace AllaRio.CompanionTraining
         // once.
         if (!LastCombat.TryGetValue(c, out last)) { LastCombat[c] = now; return; }
         if (now - last < 60f) return;
-        float next2;
-                if (!NextRegen.TryGetValue(c, out next2) || now >= next2) {
+        float nextHeal;
+                if (!NextRegen.TryGetValue(c, out nextHeal) || now >= nextHeal) {
                     NextRegen[c] = now + 1f;
                     // Out-of-combat regen is a configured percent of max health per second; at 2%
                     // a 300 HP wolf gains 6 per tick.
@@ -486,10 +485,9 @@ namespace AllaRio.CompanionTraining
             CompanionTrainingPlugin.Species species = CompanionTrainingPlugin.GetSpecies(character);
             // The enlargement grows with robustness: for an asksvin it goes from 1.08 to 1.155 at
             // 100, for a lox from 1.03 to 1.08, and for others from 1.1 to 1.2.
-            float max = species == CompanionTrainingPlugin.Species.Asksvin ? 1.08f + Skill(character, RobustSkillKey) * 0.00075f
+            float scale = species == CompanionTrainingPlugin.Species.Asksvin ? 1.08f + Skill(character, RobustSkillKey) * 0.00075f
                       : species == CompanionTrainingPlugin.Species.Lox ? 1.03f + Skill(character, RobustSkillKey) * 0.0005f
                       : 1.1f + Skill(character, RobustSkillKey) * 0.001f;
-            float scale = max;
             // The scale is always applied to the first recorded scale, so calling this again never
             // compounds the enlargement.
             character.transform.localScale = OriginalScales[character] * scale;

@@ -38,7 +38,7 @@ namespace AllaRio.CompanionTraining
             Object.DontDestroyOnLoad(root);
             root.SetActive(false);
             prefab = Object.Instantiate(source, root.transform, false);
-            prefab.name = "piece_companion_beacon";
+            prefab.name = CompanionBeacon.PrefabName;
 
             // Every PrivateArea and its visual effects are taken off, so the beacon keeps the ward
             // stone's model but has no ward behaviour or area marker.
@@ -293,7 +293,7 @@ namespace AllaRio.CompanionTraining
         {
             // Only acts on a fresh interaction by the local player within use range; held-key
             // repeats and other players are ignored.
-            if (repeat || user != (Humanoid)Player.m_localPlayer || !__instance.InUseDistance(user)) return;
+            if (repeat || user != Player.m_localPlayer || !__instance.InUseDistance(user)) return;
             CompanionRecovery.RememberStation(__instance);
 
             // The picker only opens when this interaction did not make the station the player's

@@ -210,13 +210,13 @@ namespace AllaRio.CompanionTraining
                     __result += "\n[<color=yellow><b>" + crouchOffer + " + " + useOffer + "</b></color>] Créer un compagnon";
                     return;
                 }
-                string n = CharmBinding.GetCompanionName(character), m = CharmBinding.IsFollowing(character) ? "Rester" : "Suivre";
+                string name = CharmBinding.GetCompanionName(character), command = CharmBinding.IsFollowing(character) ? "Rester" : "Suivre";
                 string use = DisplayKey(ZInput.instance?.GetBoundKeyString("Use"), "E");
                 string alt = DisplayKey(ZInput.instance?.GetBoundKeyString("AltPlace"), "Maj");
                 string crouch = DisplayKey(ZInput.instance?.GetBoundKeyString("Crouch"), "Ctrl");
                 // Owned companions get their whole hover text replaced: name, follow/stay toggle,
                 // feed and pet prompts.
-                __result = n + "\n[<color=yellow><b>" + use + "</b></color>] " + m + "\n[<color=yellow><b>" + crouch + " + " + use + "</b></color>] Nourrir\n[<color=yellow><b>" + alt + " + " + use + "</b></color>] Caresser";
+                __result = name + "\n[<color=yellow><b>" + use + "</b></color>] " + command + "\n[<color=yellow><b>" + crouch + " + " + use + "</b></color>] Nourrir\n[<color=yellow><b>" + alt + " + " + use + "</b></color>] Caresser";
             }
         }
         [HarmonyPatch(typeof(Player), nameof(Player.TeleportTo))] private static class CompanionPlayerTeleportPatch

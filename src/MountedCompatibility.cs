@@ -23,14 +23,14 @@ namespace AllaRio.CompanionTraining
             {
                 try
                 {
-                    Assembly rb = riding.Instance.GetType().Assembly;
+                    Assembly ridingAssembly = riding.Instance.GetType().Assembly;
                     // Each foreign patch method gets one of our prefixes returning false when a
                     // companion is involved, which cancels that add-on's own patch body.
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.PlayerSetControlsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.PlayerUpdateMountedActionsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
-                    PatchMethod(harmony, rb, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
-                    MethodInfo attack = AccessTools.Method(rb.GetType("Ainzworth.TameRidingOverhaul.Runtime.MountCombat"), "TryAttack");
+                    PatchMethod(harmony, ridingAssembly, "Ainzworth.TameRidingOverhaul.Patches.PlayerSetControlsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
+                    PatchMethod(harmony, ridingAssembly, "Ainzworth.TameRidingOverhaul.Patches.PlayerUpdateMountedActionsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
+                    PatchMethod(harmony, ridingAssembly, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Prefix", nameof(AllowTameRidingPlayerPatch));
+                    PatchMethod(harmony, ridingAssembly, "Ainzworth.TameRidingOverhaul.Patches.SadleApplyControllsPatch", "Postfix", nameof(AllowTameRidingPlayerPatch));
+                    MethodInfo attack = AccessTools.Method(ridingAssembly.GetType("Ainzworth.TameRidingOverhaul.Runtime.MountCombat"), "TryAttack");
                     if (attack != null) harmony.Patch(attack, prefix: new HarmonyMethod(typeof(MountedCompatibility), nameof(AllowCreatureAttack)));
                     CompanionTrainingPlugin.Log.LogInfo("[MOUNT] TameRiding detected but bypassed for companions; Companion riding has priority.");
                 }
