@@ -127,7 +127,7 @@ namespace AllaRio.CompanionTraining
                 ZDO zdo = GetZdo(companion);
                 // Assignments cover all owners' companions, but this client only boards the ones
                 // the local player owns.
-                if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != player.GetPlayerID() || companion == null)
+                if (zdo == null || zdo.GetLong(CharmBinding.OwnerKey, 0L) != player.GetPlayerID() || companion == null)
                 {
                     continue;
                 }
@@ -414,7 +414,7 @@ namespace AllaRio.CompanionTraining
             // order.
             List<Character> followers = Character.GetAllCharacters()
                 .Where(character => character != null && CharmBinding.IsAlpha(character) && GetZdo(character) != null)
-                .OrderBy(character => GetZdo(character).GetLong("AllaRio.Companion.Owner", 0L))
+                .OrderBy(character => GetZdo(character).GetLong(CharmBinding.OwnerKey, 0L))
                 .ThenBy(character => GetZdo(character).m_uid.UserID)
                 .ThenBy(character => GetZdo(character).m_uid.ID)
                 .ToList();
@@ -614,7 +614,7 @@ namespace AllaRio.CompanionTraining
                 ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
                 MonsterAI ai = character.GetComponent<MonsterAI>();
                 if (zdo != null &&
-                    zdo.GetLong("AllaRio.Companion.Owner", 0L) == owner &&
+                    zdo.GetLong(CharmBinding.OwnerKey, 0L) == owner &&
                     ai != null &&
                     ai.GetFollowTarget() == player.gameObject)
                 {
@@ -652,7 +652,7 @@ namespace AllaRio.CompanionTraining
             foreach (Character companion in Decked.Keys.ToList())
             {
                 ZDO zdo = GetZdo(companion);
-                if (zdo != null && zdo.GetLong("AllaRio.Companion.Owner", 0L) == owner)
+                if (zdo != null && zdo.GetLong(CharmBinding.OwnerKey, 0L) == owner)
                 {
                     // index fans companions around the owner. Each one is turned 75 degrees and
                     // sits 0.4 units farther out, so index 2 lands 2.8 units away at 150 degrees.

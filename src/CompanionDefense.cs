@@ -21,7 +21,7 @@ namespace AllaRio.CompanionTraining
             ZDO zdo = znet.GetZDO();
             // The companion's owning player pushes changed ranges into the ZDO; only the network owner
             // executes the AI mutation below.
-            if (Player.m_localPlayer && zdo.GetLong("AllaRio.Companion.Owner", 0L) == Player.m_localPlayer.GetPlayerID())
+            if (Player.m_localPlayer && zdo.GetLong(CharmBinding.OwnerKey, 0L) == Player.m_localPlayer.GetPlayerID())
             {
                 float follow = AllaRio.ValheimCore.CorePlugin.CompanionFollowRange.Value;
                 float stay = AllaRio.ValheimCore.CorePlugin.CompanionStayRange.Value;

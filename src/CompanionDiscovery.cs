@@ -70,7 +70,7 @@ namespace AllaRio.CompanionTraining
                 List<ZDOID> ids = new List<ZDOID>();
                 foreach (ZDO zdo in Objects.Invoke(ZDOMan.instance).Values)
                 {
-                    if (zdo.GetLong("AllaRio.Companion.Owner", 0L) != owner || !zdo.GetBool("AllaRio.Companion.Alpha") || zdo.GetBool("AllaRio.Companion.Dead")) continue;
+                    if (zdo.GetLong(CharmBinding.OwnerKey, 0L) != owner || !zdo.GetBool(CharmBinding.AlphaKey) || zdo.GetBool("AllaRio.Companion.Dead")) continue;
                     ids.Add(zdo.m_uid);
                     // Refresh the ZDO for the requester only; do not flood unrelated peers.
                     if (sender != 0L) ZDOMan.instance.ForceSendZDO(sender, zdo.m_uid);

@@ -80,7 +80,7 @@ internal static class CompanionNetwork
 
         var companion = ZDOMan.instance.GetZDO(companionId); var anchor = ZDOMan.instance.GetZDO(anchorId);
         // Only the recorded owner may recall, and a companion marked dead is refused.
-        if (companion == null || anchor == null || companion.GetLong("AllaRio.Companion.Owner", 0L) != playerId || companion.GetBool("AllaRio.Companion.Dead", false)) return false;
+        if (companion == null || anchor == null || companion.GetLong(CharmBinding.OwnerKey, 0L) != playerId || companion.GetBool("AllaRio.Companion.Dead", false)) return false;
         var anchorPrefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(anchor.GetPrefab());
         // A beacon must also have been created by the requester, while any crafting station is
         // accepted as an anchor.

@@ -94,7 +94,7 @@ namespace AllaRio.CompanionTraining
                     continue;
                 var view = character.GetComponent<ZNetView>();
                 var zdo = view != null && view.IsValid() ? view.GetZDO() : null;
-                if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != playerId)
+                if (zdo == null || zdo.GetLong(CharmBinding.OwnerKey, 0L) != playerId)
                     continue;
                 SaveBackup(character);
 
@@ -321,7 +321,7 @@ namespace AllaRio.CompanionTraining
                 return true;
 
             Player owner = null;
-            long ownerId = companion.GetLong("AllaRio.Companion.Owner", 0L);
+            long ownerId = companion.GetLong(CharmBinding.OwnerKey, 0L);
             foreach (var candidate in Player.GetAllPlayers())
                 if (candidate && candidate.GetPlayerID() == ownerId)
                 {
@@ -402,7 +402,7 @@ namespace AllaRio.CompanionTraining
                 var ai = character.GetComponent<MonsterAI>();
                 // Only the owned Alpha that is actually following the player is moved; pets on
                 // Stay remain behind.
-                if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != player.GetPlayerID() || ai == null || ai.GetFollowTarget() != player.gameObject)
+                if (zdo == null || zdo.GetLong(CharmBinding.OwnerKey, 0L) != player.GetPlayerID() || ai == null || ai.GetFollowTarget() != player.gameObject)
                     continue;
                 Move(character, position);
                 CompanionTrainingPlugin.Log.LogInfo("[COMPANION] active follower transferred with its player (within 99m before teleport).");
@@ -674,7 +674,7 @@ namespace AllaRio.CompanionTraining
                     continue;
                 ZDO zdo = GetZdo(character);
                 var ai = character.GetComponent<MonsterAI>();
-                if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != player.GetPlayerID() || ai == null)
+                if (zdo == null || zdo.GetLong(CharmBinding.OwnerKey, 0L) != player.GetPlayerID() || ai == null)
                     continue;
                 if (ai.GetFollowTarget() == player.gameObject && Vector3.Distance(character.transform.position, player.transform.position) <= range)
                     return true;
@@ -709,7 +709,7 @@ namespace AllaRio.CompanionTraining
             var player = Player.m_localPlayer;
             ZDO source = GetZdo(companion);
             ZDO playerZdo = player == null ? null : player.GetComponent<ZNetView>()?.GetZDO();
-            if (!CompanionIdentity.Ready || source == null || playerZdo == null || source.GetLong("AllaRio.Companion.Owner", 0L) != player.GetPlayerID())
+            if (!CompanionIdentity.Ready || source == null || playerZdo == null || source.GetLong(CharmBinding.OwnerKey, 0L) != player.GetPlayerID())
                 return;
             SaveBackupData(source, CompanionTrainingPlugin.GetSpecies(companion));
         }
@@ -724,12 +724,12 @@ namespace AllaRio.CompanionTraining
             var player = Player.m_localPlayer;
             ZDO playerZdo = player?.GetComponent<ZNetView>()?.GetZDO();
             if (!CompanionIdentity.Ready || playerZdo == null || source == null || species == CompanionTrainingPlugin.Species.None
-                || source.GetLong("AllaRio.Companion.Owner", 0L) != player.GetPlayerID() || !source.GetBool("AllaRio.Companion.Alpha", false)
+                || source.GetLong(CharmBinding.OwnerKey, 0L) != player.GetPlayerID() || !source.GetBool(CharmBinding.AlphaKey, false)
                 || source.GetBool("AllaRio.Companion.Dead", false))
                 return;
             string prefix = BackupPrefix(species);
             playerZdo.Set(prefix + "Name", source.GetString(ZDOVars.s_tamedName, "Companion"));
-            playerZdo.Set(prefix + "Coat", source.GetString("AllaRio.Companion.CoatColor", "FFFFFF"));
+            playerZdo.Set(prefix + "Coat", source.GetString(CompanionCoatPalette.CoatKey, "FFFFFF"));
             playerZdo.Set(prefix + "Attack", source.GetFloat("AllaRio.Companion.AttackSkill", 0f));
             playerZdo.Set(prefix + "Robust", source.GetFloat("AllaRio.Companion.RobustSkill", 0f));
             Split(source.m_uid, out long user, out uint id);
@@ -759,8 +759,8 @@ namespace AllaRio.CompanionTraining
             ZDO candidate = ZDOMan.instance.GetZDO(new ZDOID(zdo.GetLong(prefix + "UidUser"), (uint)zdo.GetLong(prefix + "UidId")));
             // A pet whose ZDO is not loaded still counts as backed up; a loaded one must still be
             // owned, Alpha and alive.
-            return candidate == null || candidate.GetLong("AllaRio.Companion.Owner", 0L) == Player.m_localPlayer.GetPlayerID()
-                && candidate.GetBool("AllaRio.Companion.Alpha", false) && !candidate.GetBool("AllaRio.Companion.Dead", false);
+            return candidate == null || candidate.GetLong(CharmBinding.OwnerKey, 0L) == Player.m_localPlayer.GetPlayerID()
+                && candidate.GetBool(CharmBinding.AlphaKey, false) && !candidate.GetBool("AllaRio.Companion.Dead", false);
         }
 
         /// <summary>
@@ -821,8 +821,8 @@ namespace AllaRio.CompanionTraining
                 ZDO live = ZDOMan.instance?.GetZDO(companionId);
                 if (live != null)
                 {
-                    if (live.GetBool("AllaRio.Companion.Dead", false) || !live.GetBool("AllaRio.Companion.Alpha", false)
-                        || live.GetLong("AllaRio.Companion.Owner", 0L) != Player.m_localPlayer.GetPlayerID())
+                    if (live.GetBool("AllaRio.Companion.Dead", false) || !live.GetBool(CharmBinding.AlphaKey, false)
+                        || live.GetLong(CharmBinding.OwnerKey, 0L) != Player.m_localPlayer.GetPlayerID())
                         continue;
                     position = live.GetPosition();
                     var lastPosition = new Vector3(playerZdo.GetFloat(prefix + "LastX"), playerZdo.GetFloat(prefix + "LastY"), playerZdo.GetFloat(prefix + "LastZ"));
@@ -854,7 +854,7 @@ namespace AllaRio.CompanionTraining
             ZDO zdo = GetZdo(companion);
             if (zdo == null)
                 return;
-            long owner = zdo.GetLong("AllaRio.Companion.Owner", 0L);
+            long owner = zdo.GetLong(CharmBinding.OwnerKey, 0L);
             var species = CompanionTrainingPlugin.GetSpecies(companion);
             foreach (var candidatePlayer in Player.GetAllPlayers())
             {
@@ -869,8 +869,8 @@ namespace AllaRio.CompanionTraining
                 SetPersistent(candidatePlayer, prefix + "Valid", "0");
                 break;
             }
-            zdo.Set("AllaRio.Companion.Alpha", false);
-            zdo.Set("AllaRio.Companion.Owner", 0L);
+            zdo.Set(CharmBinding.AlphaKey, false);
+            zdo.Set(CharmBinding.OwnerKey, 0L);
             zdo.Set("AllaRio.Companion.Dead", true);
             CompanionTrainingPlugin.Log.LogInfo("[COMPANION] " + CharmBinding.GetCompanionName(companion) + " died permanently; recall backup invalidated.");
         }
@@ -891,14 +891,14 @@ namespace AllaRio.CompanionTraining
                     continue;
                 ZDO zdo = view.GetZDO();
                 // Only pets of this owner are retired, whatever their species.
-                if (zdo == null || zdo.GetLong("AllaRio.Companion.Owner", 0L) != owner)
+                if (zdo == null || zdo.GetLong(CharmBinding.OwnerKey, 0L) != owner)
                     continue;
                 // Ownership is taken before the ZDO is changed.
                 view.ClaimOwnership();
-                zdo.Set("AllaRio.Companion.Alpha", false);
-                zdo.Set("AllaRio.Companion.Retired", true);
-                zdo.Set("AllaRio.Companion.Owner", 0L);
-                zdo.Set("AllaRio.Companion.Species", string.Empty);
+                zdo.Set(CharmBinding.AlphaKey, false);
+                zdo.Set(CharmBinding.RetiredKey, true);
+                zdo.Set(CharmBinding.OwnerKey, 0L);
+                zdo.Set(CharmBinding.SpeciesKey, string.Empty);
                 zdo.Set(RecoveryPending, false);
                 var ai = candidate.GetComponent<MonsterAI>();
                 if (ai != null)
@@ -920,12 +920,12 @@ namespace AllaRio.CompanionTraining
                 ZDO previous = ZDOMan.instance.GetZDO(new ZDOID(playerZdo.GetLong(prefix + "UidUser"), (uint)playerZdo.GetLong(prefix + "UidId")));
                 playerZdo.Set(prefix + "Valid", false);
                 SetPersistent(player, prefix + "Valid", "0");
-                if (previous != null && previous != replacementZdo && previous.GetBool("AllaRio.Companion.Alpha", false))
+                if (previous != null && previous != replacementZdo && previous.GetBool(CharmBinding.AlphaKey, false))
                 {
-                    previous.Set("AllaRio.Companion.Alpha", false);
-                    previous.Set("AllaRio.Companion.Retired", true);
-                    previous.Set("AllaRio.Companion.Owner", 0L);
-                    previous.Set("AllaRio.Companion.Species", string.Empty);
+                    previous.Set(CharmBinding.AlphaKey, false);
+                    previous.Set(CharmBinding.RetiredKey, true);
+                    previous.Set(CharmBinding.OwnerKey, 0L);
+                    previous.Set(CharmBinding.SpeciesKey, string.Empty);
                     previous.Set(RecoveryPending, false);
                     var instance = ZNetScene.instance?.FindInstance(previous.m_uid);
                     var character = instance == null ? null : instance.GetComponent<Character>();
@@ -1085,8 +1085,8 @@ namespace AllaRio.CompanionTraining
         }
 
         private static readonly string[] StringFields = { "Name", "Coat" };
-        private static readonly string[] FloatFields = { "Attack", "Robust", "LastX", "LastY", "LastZ", "AllaRio.Companion.AnchorX", "AllaRio.Companion.AnchorY", "AllaRio.Companion.AnchorZ" };
-        private static readonly string[] LongFields = { "UidUser", "UidId", "AllaRio.Companion.AnchorUser", "AllaRio.Companion.AnchorId", "AllaRio.Companion.BeaconUser", "AllaRio.Companion.BeaconId" };
+        private static readonly string[] FloatFields = { "Attack", "Robust", "LastX", "LastY", "LastZ", AnchorX, AnchorY, AnchorZ };
+        private static readonly string[] LongFields = { "UidUser", "UidId", AnchorUser, AnchorId, BeaconUser, BeaconId };
         private static readonly string[] BoolFields = { "HasPosition", "Valid" };
 
         private static string BackupPrefix(CompanionTrainingPlugin.Species species) { return CompanionIdentity.Current + "Backup." + species + "."; }
