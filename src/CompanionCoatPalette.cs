@@ -29,7 +29,7 @@ namespace AllaRio.CompanionTraining
         private static int _selected;
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-        private static readonly Dictionary<string, Texture2D> InstanceTextures = new Dictionary<string, Texture2D>();
+        private static readonly Dictionary<string, Texture2D> CoatTextures = new Dictionary<string, Texture2D>();
 
         internal static void DrawPalette()
         {
@@ -101,7 +101,7 @@ namespace AllaRio.CompanionTraining
                         // a new texture while creatures sharing a coat reuse the cached one.
                         string key = source.GetInstanceID() + ":" + hex;
                         // A failed recolour is not cached, so it is retried on the next apply.
-                        if (!InstanceTextures.TryGetValue(key, out Texture2D texture)) { texture = Recolor(source, tint, key); if (texture != null) InstanceTextures[key] = texture; }
+                        if (!CoatTextures.TryGetValue(key, out Texture2D texture)) { texture = Recolor(source, tint, key); if (texture != null) CoatTextures[key] = texture; }
                         if (texture != null) block.SetTexture(MainTexId, texture);
                     }
                     else if (source != null) block.SetTexture(MainTexId, source);
